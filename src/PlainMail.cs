@@ -107,11 +107,14 @@ namespace plainmail
 
         public void exec()
         {
-            var mailClient = new SmtpClient(server);
-            // Credentials are cleared, so the server must accept unauthenticated relay.
-            mailClient.UseDefaultCredentials = false;
-            mailClient.Credentials = null;
-            mailClient.Send(message);
+            using (var mailClient = new SmtpClient(server))
+            using (message)
+            {
+                // Credentials are cleared, so the server must accept unauthenticated relay.
+                mailClient.UseDefaultCredentials = false;
+                mailClient.Credentials = null;
+                mailClient.Send(message);
+            }
         }
     }
 }
